@@ -41,18 +41,17 @@ namespace CSharpUpdater
             var compilationUnit = CreateCSharpCompilationFrom(filenameToSourceFile.Keys, parameters, logger);
             ISet<string> allowedPathsToCheck = null;
             // Unless forced, only files with at least one non-hidden diagnostic are checked;
-            // matching is by file name alone, so two files with the same name in different folders
-            // are treated alike.
+            // matching is by the file's full path.
             if (!forceUpdate)
                 allowedPathsToCheck =
                     new SortedSet<string>(
                         compilationUnit.GetDiagnostics()
                             .Where(d => d.Location.IsInSource && d.Severity != DiagnosticSeverity.Hidden)
-                            .Select(d => Path.GetFileName(d.Location.SourceTree.FilePath)));
+                            .Select(d => d.Location.SourceTree.FilePath));
 
             foreach (var tree in compilationUnit.SyntaxTrees)
             {
-                if (allowedPathsToCheck != null && !allowedPathsToCheck.Contains(Path.GetFileName(tree.FilePath)))
+                if (allowedPathsToCheck != null && !allowedPathsToCheck.Contains(tree.FilePath))
                     continue;
                 // A fresh context per tree keeps each file's collector and abort state apart; the
                 // pipeline is rebuilt because its steps hold that context.

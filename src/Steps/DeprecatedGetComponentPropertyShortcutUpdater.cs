@@ -46,9 +46,8 @@ namespace CSharpUpdater.Steps
             if (replacement == null)
                 return;
 
-            // Qualification uses only the last segment of the containing namespace
-            // (ContainingNamespace.Name), not its full dotted name.
-            var userDefinedTypeName = replacement.PropertyType.QualifyAsRequired(symbolInfo.Symbol.ContainingNamespace.Name, Usings, sm);
+            // Qualification uses the full name of the declaring type's namespace.
+            var userDefinedTypeName = replacement.PropertyType.QualifyAsRequired(referenceSpec.DeclaringType.Namespace, Usings, sm);
 
             var fileLinePositionSpan = expressionToReplace.GetLocation().GetLineSpan();
 

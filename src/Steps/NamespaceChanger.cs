@@ -129,9 +129,8 @@ namespace CSharpUpdater.Steps
             else
                 UpdateCollector.Replace(typeNode.AsSourceRange(), nsChangeMixin.Replacement);
             movedFromNamespaces.Add(nsChangeMixin.Config.Source.Namespace);
-            // The last rewrite in the pass decides this flag, so an earlier request for another
-            // round can be overwritten.
-            RequiresAnotherPass = nsChangeMixin.Config.ForceUpdateRound;
+            // A rewrite only adds to the request for another round.
+            RequiresAnotherPass |= nsChangeMixin.Config.ForceUpdateRound;
             UpdaterContext.State |= APIUpdater.Framework.Core.APIUpdaterState.Changed;
             return true;
         }
@@ -195,5 +194,23 @@ namespace CSharpUpdater.Steps
 
             return true;
         }
+    }
+
+    /// <summary>
+    /// Finds the entry whose source type is written as the given name, bare or qualified, and
+    /// gives that type's name in the target namespace.
+    /// </summary>
+    internal class NamespaceChangeMixin
+    {
+        public NamespaceChangeMixin(string typeName, IList<MoveToNamespaceConfig> configs)
+        {
+            Config = configs.FirstOrDefault(config => config.Source.Name == typeName || config.Source.FullName == typeName);
+            if (Config != null)
+                Replacement = Config.Target + "." + Config.Source.Name;
+        }
+
+        public MoveToNamespaceConfig Config { get; private set; }
+
+        public string Replacement { get; private set; }
     }
 }

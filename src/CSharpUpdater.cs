@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using APIUpdater.Framework.Configuration;
@@ -33,7 +32,7 @@ namespace CSharpUpdater
             this.logger = logger ?? new ConsoleUpdateListener(LogLevel.Info, "Script Updater");
         }
 
-        protected override System.Collections.Generic.IEnumerable<SourceFile> RunUpdater(SourceFile[] inputs, UpdaterParameters parameters)
+        protected override IEnumerable<SourceFile> RunUpdater(SourceFile[] inputs, UpdaterParameters parameters)
         {
             var updateableInputs = new List<SourceFile>();
 

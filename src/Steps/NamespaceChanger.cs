@@ -27,7 +27,7 @@ namespace CSharpUpdater.Steps
             // aliased target is visited.
             if (node.Alias != null)
             {
-                aliasedTypes.Add(((SimpleNameSyntax)node.Alias.Name).Identifier.Text);
+                aliasedTypes.Add(node.Alias.Name.Identifier.Text);
                 node.Name.Accept(this);
             }
             else

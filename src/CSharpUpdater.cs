@@ -36,25 +36,25 @@ namespace CSharpUpdater
         {
             var updateableInputs = new List<SourceFile>();
 
-            var filenameToSourceFile = ParseSyntaxTrees(inputs, parameters);
-            var compilationUnit = CreateCSharpCompilationFrom(filenameToSourceFile.Keys, parameters, logger);
+            var treeToSourceFile = ParseSyntaxTrees(inputs, parameters);
+            var compilation = CreateCSharpCompilationFrom(treeToSourceFile.Keys, parameters, logger);
             ISet<string> allowedPathsToCheck = null;
             // Unless forced, only files with at least one non-hidden diagnostic are checked;
             // matching is by the file's full path.
             if (!forceUpdate)
                 allowedPathsToCheck =
                     new SortedSet<string>(
-                        compilationUnit.GetDiagnostics()
+                        compilation.GetDiagnostics()
                             .Where(d => d.Location.IsInSource && d.Severity != DiagnosticSeverity.Hidden)
                             .Select(d => d.Location.SourceTree.FilePath));
 
-            foreach (var tree in compilationUnit.SyntaxTrees)
+            foreach (var tree in compilation.SyntaxTrees)
             {
                 if (allowedPathsToCheck != null && !allowedPathsToCheck.Contains(tree.FilePath))
                     continue;
                 // A fresh context per tree keeps each file's collector and abort state apart; the
                 // pipeline is rebuilt because its steps hold that context.
-                var context = new CSharpUpdaterContext(compilationUnit, Configuration, logger);
+                var context = new CSharpUpdaterContext(compilation, Configuration, logger);
                 var updaters = BuildPipeline(context);
 
                 foreach (var upd in updaters)
@@ -71,7 +71,7 @@ namespace CSharpUpdater
                 if (context.Collector.Count == 0)
                     continue;
 
-                var file = filenameToSourceFile[tree];
+                var file = treeToSourceFile[tree];
                 // The document is built from the parsed tree's full text, so collected line and
                 // column positions refer to that text.
                 file.Contents = context.Collector.ApplyOn(new RoslynCSharpDocument("" + tree), null);
@@ -94,7 +94,7 @@ namespace CSharpUpdater
                 compilationOptions = compilationOptions.WithAllowUnsafe(state == "+" || string.IsNullOrWhiteSpace(state));
             }
 
-            var compilationUnit = CSharpCompilation
+            var compilation = CSharpCompilation
                 .Create("APIUpdater-CSharp")
                 .AddSyntaxTrees(trees)
                 .AddReferences(AssemblyReferencesFrom(parameters.References))
@@ -102,8 +102,8 @@ namespace CSharpUpdater
 
             // Errors are only logged; the compilation is returned and used even when it has
             // errors.
-            ReportCompilerErrors(compilationUnit, logger);
-            return compilationUnit;
+            ReportCompilerErrors(compilation, logger);
+            return compilation;
         }
 
         private static Dictionary<SyntaxTree, SourceFile> ParseSyntaxTrees(SourceFile[] inputs, UpdaterParameters parameters)
@@ -113,27 +113,27 @@ namespace CSharpUpdater
                           SourceCodeKind.Regular,
                           parameters.Defines);
 
-            SyntaxTree[] syntaxTress = new SyntaxTree[inputs.Length];
+            SyntaxTree[] syntaxTrees = new SyntaxTree[inputs.Length];
             // Each index writes only its own slot, so parsing in parallel needs no locking, and
             // tree i stays paired with input i below.
             Parallel.For(0, inputs.Length, (index) =>
             {
-                syntaxTress[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, parseOptions, inputs[index].FileName);
+                syntaxTrees[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, parseOptions, inputs[index].FileName);
             });
 
             // Keyed by the tree instance, which is the same object the compilation later hands
             // back from SyntaxTrees.
-            var filenameToSourceFile = new Dictionary<SyntaxTree, SourceFile>(inputs.Length);
+            var treeToSourceFile = new Dictionary<SyntaxTree, SourceFile>(inputs.Length);
             for (int i = 0; i < inputs.Length; i++)
-                filenameToSourceFile[syntaxTress[i]] = inputs[i];
+                treeToSourceFile[syntaxTrees[i]] = inputs[i];
 
-            return filenameToSourceFile;
+            return treeToSourceFile;
         }
 
-        private void ReportCompilerErrors(CSharpCompilation compilationUnit, IAPIUpdaterListener logger)
+        private void ReportCompilerErrors(CSharpCompilation compilation, IAPIUpdaterListener logger)
         {
             // Errors whose message contains "(UnityUpgradable)" are not logged as compiler errors.
-            var errors = compilationUnit.GetDiagnostics().Where(err => err.Severity == DiagnosticSeverity.Error && !err.GetMessage().Contains("(UnityUpgradable)"));
+            var errors = compilation.GetDiagnostics().Where(err => err.Severity == DiagnosticSeverity.Error && !err.GetMessage().Contains("(UnityUpgradable)"));
             if (!errors.Any())
                 return;
 

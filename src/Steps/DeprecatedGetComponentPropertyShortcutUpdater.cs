@@ -1,5 +1,4 @@
 using APIUpdater.Framework.Configuration;
-using APIUpdater.Framework.Core.Replacements;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -49,16 +48,7 @@ namespace CSharpUpdater.Steps
             // Qualification uses the full name of the declaring type's namespace.
             var userDefinedTypeName = replacement.PropertyType.QualifyAsRequired(referenceSpec.DeclaringType.Namespace, Usings, sm);
 
-            var fileLinePositionSpan = expressionToReplace.GetLocation().GetLineSpan();
-
-            // Roslyn line positions are 0-based; the start becomes 1-based in both parts, the end
-            // column is left 0-based, so for a 5-character name at character 10 the range runs
-            // from column 11 to column 15, inclusive of the last character.
-            var replacementStart = new SourcePosition(fileLinePositionSpan.StartLinePosition.Line + 1, fileLinePositionSpan.StartLinePosition.Character + 1);
-            var replacementEnd = new SourcePosition(fileLinePositionSpan.EndLinePosition.Line + 1, fileLinePositionSpan.EndLinePosition.Character);
-
-
-            UpdateCollector.Replace(new SourceRange(replacementStart, replacementEnd), $"GetComponent<{userDefinedTypeName}>()");
+            UpdateCollector.Replace(expressionToReplace.AsSourceRange(), $"GetComponent<{userDefinedTypeName}>()");
 
             // The new text may itself need further updates, so another pass is requested.
             RequiresAnotherPass = true;
